@@ -14,6 +14,8 @@ internal static class ApplicationConfiguration
         // Set the default text rendering to use GDI
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         // Enable high DPI support
+#if NET
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -10,13 +10,14 @@ namespace ScreenCaptureAnswer
     public enum QuestionType
     {
         /// <summary>
-        /// Type is not deserialized. It stays at the zero value SingleChoice until it is set from
+        /// Type is not deserialized. It stays at the zero value Single until it is set from
         /// TypeStr, so an unconverted question reads as single choice. Reordering these members
         /// changes that default.
         /// </summary>
-        SingleChoice,    // 单选题："单选题"
-        MultipleChoice,  // 多选题："多选题"
-        TrueFalse        // 判断题："判断题"
+        Single,          // 单选题："单选题"
+        Multiple,        // 多选题："多选题"
+        TrueFalse,       // 判断题："判断题"
+        Short            // 简答题："简答题"
     }
 
     /// <summary>

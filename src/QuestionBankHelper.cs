@@ -1109,7 +1109,7 @@ namespace ScreenCaptureAnswer
             string optionLabelString = optionLabel.ToString();
 
             // 检查答案中是否包含这个字母标签
-            return answer.Contains(optionLabelString, StringComparison.OrdinalIgnoreCase);
+            return answer.IndexOf(optionLabelString, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>
