@@ -181,6 +181,7 @@ namespace ScreenCaptureAnswer
             {
                 Id = reader.GetInt64(0),
                 Type = (QuestionType)Enum.Parse(typeof(QuestionType), reader.GetString(1)),
+                TypeStr = reader.GetString(1),
                 QuestionText = reader.GetString(2),
                 Options = reader.IsDBNull(3) ? new List<string>() : reader.GetString(3).Split(new string[] {"|||"}, StringSplitOptions.None).ToList(),
                 Answer = reader.GetString(4),

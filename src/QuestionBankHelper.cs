@@ -218,11 +218,11 @@ namespace ScreenCaptureAnswer
                                 continue; // 题目为空，跳过
                             }
 
-                            // 3. 选项（1-8列）
+                            // 3. 选项（A-G，共7列）
                             var options = new List<string>();
                             // Option reading stops at the first blank cell, so options after a gap
                             // are ignored.
-                            for (int col = 3; col <= 10; col++) // 1-8列对应到3-10列
+                            for (int col = 3; col <= 9; col++) // A-G对应到3-9列
                             {
                                 string option = worksheet.Cells[row, col].Text.Trim();
                                 if (string.IsNullOrEmpty(option))
