@@ -196,7 +196,7 @@ namespace ScreenCaptureAnswer
                 // 应用置顶设置后保存配置
                 SaveConfig();
             };
-            settingsLayout.Controls.Add(chkTopMost, 0, 1);
+            settingsLayout.Controls.Add(chkTopMost, 0, 2);
 
             // 快捷键设置
             var shortcutGroup = new GroupBox
@@ -216,7 +216,7 @@ namespace ScreenCaptureAnswer
             shortcutLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             shortcutLayout.Padding = new Padding(5);
             shortcutGroup.Controls.Add(shortcutLayout);
-            settingsLayout.Controls.Add(shortcutGroup, 0, 2); // 调整位置到第三行
+            settingsLayout.Controls.Add(shortcutGroup, 0, 3); // 调整位置到第四行
 
             // 快捷键设置项 - 截图答题快捷键
             var lblShortcut = new Label
@@ -748,12 +748,16 @@ namespace ScreenCaptureAnswer
                 {
                     if (isCapturing)
                     {
-                        // KeyUp also overwrites capturedKey, so the label ends on whichever of the
-                        // two events came last.
-                        capturedKey = ke.KeyData;
-                        
-                        // 更新标签显示捕获的快捷键，但不保存
+                        // Releasing a key ends the capture: the key last pressed, with the
+                        // modifiers held then, becomes the shortcut and is saved.
+                        isCapturing = false;
+                        _shortcutKey = capturedKey;
+                        this.KeyDown -= keyDownHandler;
+                        this.KeyUp -= keyUpHandler;
                         label.Text = GetShortcutText(capturedKey);
+                        label.ForeColor = Color.Blue;
+                        label.Font = new Font("Microsoft YaHei", 11, FontStyle.Bold);
+                        SaveConfig();
                         
                         // 阻止事件继续传播
                         ke.Handled = true;
@@ -989,17 +993,6 @@ namespace ScreenCaptureAnswer
                         _captureRegionForm.ShowRegion(_selectedCaptureRegion);
                     }
                     
-                    // 加载置顶设置
-                    if (config.IsTopMost != null)
-                    {
-                        this.TopMost = (bool)config.IsTopMost;
-                        var chkTopMost = this.Controls.Find("chkTopMost", true)[0] as CheckBox;
-                        if (chkTopMost != null)
-                        {
-                            chkTopMost.Checked = this.TopMost;
-                        }
-                    }
-                    
                     // 加载快捷键设置
                     if (config.ShortcutKey != null)
                     {
@@ -1013,6 +1006,17 @@ namespace ScreenCaptureAnswer
                         {
                             _shortcutKey = newShortcutKey;
                             UpdateShortcutDisplay();
+                        }
+                    }
+                    
+                    // 加载置顶设置（在快捷键之后：勾选框的改变会保存整个配置）
+                    if (config.IsTopMost != null)
+                    {
+                        this.TopMost = (bool)config.IsTopMost;
+                        var chkTopMost = this.Controls.Find("chkTopMost", true)[0] as CheckBox;
+                        if (chkTopMost != null)
+                        {
+                            chkTopMost.Checked = this.TopMost;
                         }
                     }
                 }
