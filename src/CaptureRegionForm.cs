@@ -30,6 +30,7 @@ namespace ScreenCaptureAnswer
             {
                 _regionRect = value;
                 // Repaints only; RegionChanged is raised by drag edits, not by this setter.
+                UpdateFrameRegion();
                 Invalidate();
             }
         }
@@ -296,6 +297,7 @@ namespace ScreenCaptureAnswer
                 // dropped.
                 _regionRect = rect;
                 _lastMousePosition = mousePos;
+                UpdateFrameRegion();
                 Invalidate();
                 RegionChanged?.Invoke(this, _regionRect);
             }
@@ -317,9 +319,25 @@ namespace ScreenCaptureAnswer
                 // rather than clamped, so a fast drag can stop short of the edge.
                 _regionRect = newRect;
                 _lastMousePosition = mousePos;
+                UpdateFrameRegion();
                 Invalidate();
                 RegionChanged?.Invoke(this, _regionRect);
             }
+        }
+
+        /// <summary>
+        /// The window keeps only the band of _resizeHandleSize on each side of the frame, where
+        /// the frame, its handles and the grab zones are; the rest of the screen stays visible and
+        /// takes the mouse. Where TransparencyKey is honoured this changes nothing that shows.
+        /// </summary>
+        private void UpdateFrameRegion()
+        {
+            var frameRegion = new System.Drawing.Region(System.Drawing.Rectangle.Inflate(_regionRect, _resizeHandleSize, _resizeHandleSize));
+            frameRegion.Exclude(System.Drawing.Rectangle.Inflate(_regionRect, -_resizeHandleSize, -_resizeHandleSize));
+            var oldRegion = Region;
+            Region = frameRegion;
+            X11WindowShape.Apply(this, frameRegion);
+            oldRegion?.Dispose();
         }
 
         // 绘制事件处理
@@ -376,6 +394,7 @@ namespace ScreenCaptureAnswer
             _regionRect = region;
             _isVisible = true;
             Visible = true;
+            UpdateFrameRegion();
             Invalidate();
         }
 
