@@ -62,6 +62,9 @@ namespace ScreenCaptureAnswer.Tests
                 .First(m => m.Name == name && m.GetParameters().Length == arguments.Length)
                 .Invoke(target, arguments);
 
+        /// <summary>Clicks a control as the user does, on whichever tab it stands.</summary>
+        public static void Click(Control control) => Call(control, "OnClick", EventArgs.Empty);
+
         public static T Find<T>(Control parent, Func<T, bool> match) where T : Control =>
             parent.Controls.Cast<Control>()
                 .SelectMany(c => new[] { c as T }.Concat(new[] { Find(c, match) }))
