@@ -884,22 +884,22 @@ namespace ScreenCaptureAnswer
                         });
                     }
 
-                    // 更新答案窗体
+                    // 更新答案窗体（先显示再填入：Mono下未显示过的窗体会丢掉首行和颜色）
                     if (_answerDisplayForm != null && !_answerDisplayForm.IsDisposed)
                     {
-                        _answerDisplayForm.UpdateAnswer(answer);
-                        
                         // 显示答案窗体
                         if (!_answerDisplayForm.Visible)
                         {
                             _answerDisplayForm.Show();
                         }
+                        
+                        _answerDisplayForm.UpdateAnswer(answer);
                     }
                     else
                     {
                         _answerDisplayForm = new AnswerDisplayForm();
-                        _answerDisplayForm.UpdateAnswer(answer);
                         _answerDisplayForm.Show();
+                        _answerDisplayForm.UpdateAnswer(answer);
                     }
                 }
             }
@@ -907,11 +907,11 @@ namespace ScreenCaptureAnswer
             {
                 if (_answerDisplayForm != null && !_answerDisplayForm.IsDisposed)
                 {
-                    _answerDisplayForm.UpdateAnswer($"处理失败: {ex.Message}");
                     if (!_answerDisplayForm.Visible)
                     {
                         _answerDisplayForm.Show();
                     }
+                    _answerDisplayForm.UpdateAnswer($"处理失败: {ex.Message}");
                 }
                 else
                 {
@@ -919,8 +919,8 @@ namespace ScreenCaptureAnswer
                     // is not kept in _answerDisplayForm. The next result therefore creates another
                     // window.
                     var errorForm = new AnswerDisplayForm();
-                    errorForm.UpdateAnswer($"处理失败: {ex.Message}");
                     errorForm.Show();
+                    errorForm.UpdateAnswer($"处理失败: {ex.Message}");
                 }
             }
             finally
