@@ -326,14 +326,19 @@ namespace ScreenCaptureAnswer
         }
 
         /// <summary>
-        /// The window keeps only the band of _resizeHandleSize on each side of the frame, where
-        /// the frame, its handles and the grab zones are; the rest of the screen stays visible and
-        /// takes the mouse. Where TransparencyKey is honoured this changes nothing that shows.
+        /// The window keeps only the frame line, its corner handles and the band of
+        /// _resizeHandleSize outside the frame where it can be grabbed; the rest of the screen,
+        /// the captured area included, stays visible and takes the mouse. Where TransparencyKey is
+        /// honoured the band is transparent.
         /// </summary>
         private void UpdateFrameRegion()
         {
             var frameRegion = new System.Drawing.Region(System.Drawing.Rectangle.Inflate(_regionRect, _resizeHandleSize, _resizeHandleSize));
-            frameRegion.Exclude(System.Drawing.Rectangle.Inflate(_regionRect, -_resizeHandleSize, -_resizeHandleSize));
+            frameRegion.Exclude(System.Drawing.Rectangle.Inflate(_regionRect, -(int)_borderPen.Width, -(int)_borderPen.Width));
+            foreach (var corner in new[] { _regionRect.Location, new System.Drawing.Point(_regionRect.Right, _regionRect.Y), new System.Drawing.Point(_regionRect.X, _regionRect.Bottom), new System.Drawing.Point(_regionRect.Right, _regionRect.Bottom) })
+            {
+                frameRegion.Union(new System.Drawing.Rectangle(corner.X - (_resizeHandleSize / 2), corner.Y - (_resizeHandleSize / 2), _resizeHandleSize, _resizeHandleSize));
+            }
             var oldRegion = Region;
             Region = frameRegion;
             X11WindowShape.Apply(this, frameRegion);
