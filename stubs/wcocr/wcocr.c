@@ -1,7 +1,8 @@
 /*
  * Stand-in for wcocr.dll, built as libwcocr.so. The real library drives WeChat's OCR engine,
- * which cannot be had here; this one hands the image to Debian's tesseract (chi_sim+eng) and
- * reports what it reads in the JSON form that OcrHelper.ParseOcrResult reads:
+ * which cannot be had here; this one hands the image to Debian's tesseract (chi_sim+eng, read as
+ * one block of text, as a chosen question region is) and reports what it reads in the JSON form
+ * that OcrHelper.ParseOcrResult reads:
  *   {"errcode":0,"ocr_response":[{"text":"..."},...]}, one item for each line read.
  */
 #include <stdint.h>
@@ -53,7 +54,7 @@ static char *run_tesseract(const char *image_path)
         close(pipe_fds[0]);
         close(pipe_fds[1]);
         execlp("tesseract", "tesseract", image_path, "stdout", "-l", "chi_sim+eng",
-               "-c", "preserve_interword_spaces=1", (char *)NULL);
+               "--psm", "6", "-c", "preserve_interword_spaces=1", (char *)NULL);
         _exit(127);
     }
 
