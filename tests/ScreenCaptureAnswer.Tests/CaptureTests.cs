@@ -17,7 +17,7 @@ namespace ScreenCaptureAnswer.Tests
             var window = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = QuestionBounds, BackColor = Color.White };
             window.Controls.Add(new Label { Text = text, Font = new Font("WenQuanYi Micro Hei", 20), ForeColor = Color.Black, Location = new Point(30, 25), AutoSize = true });
             window.Show();
-            TestEnvironment.PumpUntil(() => true);
+            Application.DoEvents();
             System.Threading.Thread.Sleep(300);
             Application.DoEvents();
             return window;
