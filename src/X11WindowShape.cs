@@ -17,6 +17,12 @@ namespace ScreenCaptureAnswer
         private const int ShapeSet = 0;
         private const int Unsorted = 0;
 
+        /// <summary>
+        /// One connection of its own, opened at the first call and kept, since the shape changes
+        /// on every step of a drag.
+        /// </summary>
+        private static IntPtr _display;
+
         [StructLayout(LayoutKind.Sequential)]
         private struct XRectangle
         {
@@ -28,7 +34,7 @@ namespace ScreenCaptureAnswer
         private static extern IntPtr XOpenDisplay(IntPtr displayName);
 
         [DllImport("libX11.so.6")]
-        private static extern int XCloseDisplay(IntPtr display);
+        private static extern int XFlush(IntPtr display);
 
         [DllImport("libX11.so.6")]
         private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out uint childCount);
@@ -47,31 +53,28 @@ namespace ScreenCaptureAnswer
                 return;
             }
 
-            var display = XOpenDisplay(IntPtr.Zero);
-            if (display == IntPtr.Zero)
+            if (_display == IntPtr.Zero)
             {
-                return;
-            }
-            try
-            {
-                // Mono draws a form in a client window inside its top-level window, whose shape
-                // decides what shows and takes the mouse.
-                XQueryTree(display, form.Handle, out _, out var topLevel, out var children, out _);
-                if (children != IntPtr.Zero)
+                _display = XOpenDisplay(IntPtr.Zero);
+                if (_display == IntPtr.Zero)
                 {
-                    XFree(children);
+                    return;
                 }
-                var rectangles = Array.ConvertAll(region.GetRegionScans(new Matrix()), r => new XRectangle
-                {
-                    X = (short)r.X, Y = (short)r.Y, Width = (ushort)r.Width, Height = (ushort)r.Height
-                });
-                XShapeCombineRectangles(display, topLevel, ShapeBounding, 0, 0, rectangles, rectangles.Length, ShapeSet, Unsorted);
             }
-            finally
+
+            // Mono draws a form in a client window inside its top-level window, whose shape
+            // decides what shows and takes the mouse.
+            XQueryTree(_display, form.Handle, out _, out var topLevel, out var children, out _);
+            if (children != IntPtr.Zero)
             {
-                // Closing the connection sends the request.
-                XCloseDisplay(display);
+                XFree(children);
             }
+            var rectangles = Array.ConvertAll(region.GetRegionScans(new Matrix()), r => new XRectangle
+            {
+                X = (short)r.X, Y = (short)r.Y, Width = (ushort)r.Width, Height = (ushort)r.Height
+            });
+            XShapeCombineRectangles(_display, topLevel, ShapeBounding, 0, 0, rectangles, rectangles.Length, ShapeSet, Unsorted);
+            XFlush(_display);
         }
     }
 }
