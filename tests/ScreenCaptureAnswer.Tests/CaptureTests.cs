@@ -1,7 +1,5 @@
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ScreenCaptureAnswer.Tests
@@ -26,10 +24,7 @@ namespace ScreenCaptureAnswer.Tests
         /// <summary>A main window whose saved capture region is the question window, capture enabled.</summary>
         private static MainForm StartWithRegion()
         {
-            File.WriteAllText(TestEnvironment.ConfigPath, new JObject
-            {
-                ["CaptureRegion"] = new JObject { ["X"] = QuestionBounds.X, ["Y"] = QuestionBounds.Y, ["Width"] = QuestionBounds.Width, ["Height"] = QuestionBounds.Height },
-            }.ToString());
+            TestEnvironment.SaveSettings(QuestionBounds);
             return new MainForm();
         }
 

@@ -10,14 +10,6 @@ namespace ScreenCaptureAnswer.Tests
 {
     public class SettingsTests
     {
-        private static void SaveRegion(Rectangle region, bool topMost = false, string shortcut = "F1") =>
-            File.WriteAllText(TestEnvironment.ConfigPath, new JObject
-            {
-                ["CaptureRegion"] = new JObject { ["X"] = region.X, ["Y"] = region.Y, ["Width"] = region.Width, ["Height"] = region.Height },
-                ["IsTopMost"] = topMost,
-                ["ShortcutKey"] = shortcut,
-            }.ToString());
-
         private static Rectangle SavedRegion()
         {
             var region = JObject.Parse(File.ReadAllText(TestEnvironment.ConfigPath))["CaptureRegion"];
@@ -69,7 +61,7 @@ namespace ScreenCaptureAnswer.Tests
         public void EscapeInTheSelectorKeepsTheRegion()
         {
             TestEnvironment.EmptyBank();
-            SaveRegion(new Rectangle(10, 20, 300, 200));
+            TestEnvironment.SaveSettings(new Rectangle(10, 20, 300, 200));
             using (var form = new MainForm())
             {
                 form.Show();
@@ -84,7 +76,7 @@ namespace ScreenCaptureAnswer.Tests
         public void OverlayShowsOnlyItsFrameAndResizesFromItsEdgesAndCorners()
         {
             TestEnvironment.EmptyBank();
-            SaveRegion(new Rectangle(100, 100, 200, 100));
+            TestEnvironment.SaveSettings(new Rectangle(100, 100, 200, 100));
             using (var form = new MainForm())
             {
                 var overlay = TestEnvironment.Field<CaptureRegionForm>(form, "_captureRegionForm");
@@ -124,7 +116,7 @@ namespace ScreenCaptureAnswer.Tests
         public void ACapturedShortcutIsShownSavedAndStartsTheCapture()
         {
             TestEnvironment.EmptyBank();
-            SaveRegion(new Rectangle(0, 0, 200, 100));
+            TestEnvironment.SaveSettings(new Rectangle(0, 0, 200, 100));
             using (var form = new MainForm())
             {
                 form.Show();
@@ -152,7 +144,7 @@ namespace ScreenCaptureAnswer.Tests
         public void RegionTopMostAndShortcutComeBackAtTheNextStarts()
         {
             TestEnvironment.EmptyBank();
-            SaveRegion(new Rectangle(30, 40, 300, 200), topMost: true, shortcut: "F5, Shift");
+            TestEnvironment.SaveSettings(new Rectangle(30, 40, 300, 200), topMost: true, shortcut: "F5, Shift");
 
             for (int start = 0; start < 2; start++)
             {

@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // The bank is one SQLite file and the program keeps one QuestionBankHelper, so tests run one at a time.
@@ -41,6 +43,15 @@ namespace ScreenCaptureAnswer.Tests
             bank.ImportQuestionBank(new StringReader(json));
             return bank;
         }
+
+        /// <summary>Writes app_config.json as the program saves it, before a MainForm loads it.</summary>
+        public static void SaveSettings(Rectangle region, bool topMost = false, string shortcut = "F1") =>
+            File.WriteAllText(ConfigPath, new JObject
+            {
+                ["CaptureRegion"] = new JObject { ["X"] = region.X, ["Y"] = region.Y, ["Width"] = region.Width, ["Height"] = region.Height },
+                ["IsTopMost"] = topMost,
+                ["ShortcutKey"] = shortcut,
+            }.ToString());
 
         /// <summary>Runs the message loop until the condition holds; fails after the timeout.</summary>
         public static void PumpUntil(Func<bool> condition, int timeoutMilliseconds = 30000)
