@@ -89,36 +89,44 @@ namespace ScreenCaptureAnswer
             using var transaction = connection.BeginTransaction();
             using var command = connection.CreateCommand();
             
-            var queryBuilder = new StringBuilder();
-            // All rows go into one INSERT with indexed parameters, five per question: three
+            int result = 0;
+            // Rows go into one INSERT per hundred questions with indexed parameters, five per
+            // question, so that no statement passes SQLite's host-parameter limit: three
             // questions use @type0 through @answerAnalysis2, which makes fifteen parameters.
-            queryBuilder.Append("INSERT INTO questions (type, question, options, answer, answer_analysis) VALUES ");
-            
-            for (int i = 0; i < questions.Count; i++)
+            for (int start = 0; start < questions.Count; start += 100)
             {
-                if (i > 0) queryBuilder.Append(",");
-                queryBuilder.Append($"(@type{i}, @question{i}, @options{i}, @answer{i}, @answerAnalysis{i})");
+                int end = Math.Min(start + 100, questions.Count);
+                var queryBuilder = new StringBuilder();
+                queryBuilder.Append("INSERT INTO questions (type, question, options, answer, answer_analysis) VALUES ");
+                
+                for (int i = start; i < end; i++)
+                {
+                    if (i > start) queryBuilder.Append(",");
+                    queryBuilder.Append($"(@type{i}, @question{i}, @options{i}, @answer{i}, @answerAnalysis{i})");
+                }
+                
+                command.CommandText = queryBuilder.ToString();
+                command.Parameters.Clear();
+                
+                for (int i = start; i < end; i++)
+                {
+                    var question = questions[i];
+                    command.Parameters.AddWithValue($"@type{i}", question.Type.ToString());
+                    command.Parameters.AddWithValue($"@question{i}", question.QuestionText);
+                    // Options are joined with "|||" and split on it when read, so an option
+                    // containing "|||" comes back as several. An empty list is stored as NULL and
+                    // read back as an empty list.
+                    command.Parameters.AddWithValue($"@options{i}", question.Options != null && question.Options.Any() ? string.Join("|||", question.Options) : DBNull.Value);
+                    command.Parameters.AddWithValue($"@answer{i}", question.Answer);
+                    // An empty analysis is stored as NULL and read back as an empty string.
+                    command.Parameters.AddWithValue($"@answerAnalysis{i}", !string.IsNullOrEmpty(question.AnswerAnalysis) ? question.AnswerAnalysis : DBNull.Value);
+                }
+                
+                result += command.ExecuteNonQuery();
             }
             
-            command.CommandText = queryBuilder.ToString();
-            
-            for (int i = 0; i < questions.Count; i++)
-            {
-                var question = questions[i];
-                command.Parameters.AddWithValue($"@type{i}", question.Type.ToString());
-                command.Parameters.AddWithValue($"@question{i}", question.QuestionText);
-                // Options are joined with "|||" and split on it when read, so an option containing
-                // "|||" comes back as several. An empty list is stored as NULL and read back as an
-                // empty list.
-                command.Parameters.AddWithValue($"@options{i}", question.Options != null && question.Options.Any() ? string.Join("|||", question.Options) : DBNull.Value);
-                command.Parameters.AddWithValue($"@answer{i}", question.Answer);
-                // An empty analysis is stored as NULL and read back as an empty string.
-                command.Parameters.AddWithValue($"@answerAnalysis{i}", !string.IsNullOrEmpty(question.AnswerAnalysis) ? question.AnswerAnalysis : DBNull.Value);
-            }
-            
-            int result = command.ExecuteNonQuery();
-            // Committed only after the insert succeeds; if ExecuteNonQuery throws, the transaction
-            // is disposed uncommitted and rolled back.
+            // Committed only after every insert succeeds; if an ExecuteNonQuery throws, the
+            // transaction is disposed uncommitted and rolled back.
             transaction.Commit();
             
             return result;

@@ -29,6 +29,11 @@ namespace ScreenCaptureAnswer.Tests
             Assert.Equal(2, bank.ImportQuestionBank(new StringReader(json)));
             Assert.Equal(2, bank.GetQuestionCount());
             Assert.Equal(0, bank.ImportQuestionBank(new StringReader("not json")));
+
+            // Five parameters a question: more than one statement may hold in Debian's SQLite (250,000).
+            var many = Enumerable.Range(0, 50001).Select(i => @"{""type"":""Single"",""question"":""第" + i + @"题"",""options"":[""甲"",""乙""],""answer"":""A""}");
+            Assert.Equal(50001, bank.ImportQuestionBank(new StringReader(@"{""questions"":[" + string.Join(",", many) + "]}")));
+            Assert.Equal(50003, bank.GetQuestionCount());
         }
 
         [Fact]
