@@ -436,7 +436,7 @@ namespace ScreenCaptureAnswer
             // 尝试查找选项标记
             string[] optionPatterns = new[]
             {
-                @"(?:^|\s)[A-Da-d][．.）)][\s\S]*$", // A. B. C. D.
+                @"(?:^|\s)[A-Da-d][．.。）)][\s\S]*$", // A. B. C. D.
                 @"(?:^|\s)（[A-Da-d]）[\s\S]*$", // （A）（B）（C）（D）
                 @"(?:^|\s)\[[A-Da-d]\][\s\S]*$", // [A] [B] [C] [D]
                 @"(?:^|\s)\d+[．.][\s\S]*$" // 1. 2. 3. 4.
@@ -464,7 +464,7 @@ namespace ScreenCaptureAnswer
             
             // 匹配各种类型的选项格式
             // 1. A. B. C. D.
-            var regex1 = new Regex(@"[A-Da-d][．.]\s*(.+?)(?=(?:[A-Da-d][．.]|$))", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            var regex1 = new Regex(@"[A-Da-d][．.。]\s*(.+?)(?=(?:[A-Da-d][．.。]|$))", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             var matches1 = regex1.Matches(cleanedOCRText);
             if (matches1.Count > 0)
             {
