@@ -98,10 +98,11 @@ namespace ScreenCaptureAnswer.Tests
         {
             var bank = TestEnvironment.BankWith(FourTypes);
 
-            var single = bank.QueryAnswer("中华人民共和国的首都是哪个城市？ A. 上海 B. 北京 C. 广州 D. 深圳");
+            var ocrText = "中华人民共和国的首都是哪个城市？ A. 上海 B. 北京 C. 广州 D. 深圳";
+            var single = bank.QueryAnswer(ocrText);
             Assert.Equal("单选题\r\n问题: 中华人民共和国的首都是哪个城市\r\n选项:\r\nA. 上海\r\nB. [CORRECT]北京\r\nC. 广州\r\nD. 深圳\r\n答案: B",
                 single.Replace(System.Environment.NewLine, "\r\n"));
-            var cleaned = TestEnvironment.Call(bank, "CleanOCRText", "中华人民共和国的首都是哪个城市？ A. 上海 B. 北京 C. 广州 D. 深圳");
+            var cleaned = TestEnvironment.Call(bank, "CleanOCRText", ocrText);
             Assert.Equal(new[] { "上海", "北京", "广州", "深圳" }, (System.Collections.Generic.List<string>)TestEnvironment.Call(bank, "ExtractOptionsFromOCRText", cleaned));
             Assert.Equal("中华人民共和国的首都是哪个城市？", TestEnvironment.Call(bank, "ExtractPureQuestionContent", cleaned));
 
