@@ -35,7 +35,14 @@ namespace ScreenCaptureAnswer
                 using var connection = new SQLiteConnection(_connectionString);
                 connection.Open();
                 using var command = new SQLiteCommand(
-                    "CREATE TABLE IF NOT EXISTS questions (\n                                            id INTEGER PRIMARY KEY AUTOINCREMENT,\n                                            type TEXT NOT NULL,\n                                            question TEXT NOT NULL,\n                                            options TEXT,\n                                            answer TEXT NOT NULL,\n                                            answer_analysis TEXT DEFAULT ''\n                                        )", connection);
+                    @"CREATE TABLE IF NOT EXISTS questions (
+                                            id INTEGER PRIMARY KEY AUTOINCREMENT,
+                                            type TEXT NOT NULL,
+                                            question TEXT NOT NULL,
+                                            options TEXT,
+                                            answer TEXT NOT NULL,
+                                            answer_analysis TEXT DEFAULT ''
+                                        )", connection);
                 command.ExecuteNonQuery();
             }
             else
