@@ -117,7 +117,7 @@ namespace ScreenCaptureAnswer
                     return;
                 }
                 
-                WriteLog($"微信目录存在，当前wcocr.dll不需要显式初始化");
+                WriteLog("微信目录存在，当前wcocr.dll不需要显式初始化");
                 
                 // 检查OCR执行文件是否存在
                 if (!File.Exists(_ocrExePath))
@@ -310,8 +310,7 @@ namespace ScreenCaptureAnswer
                 }
                 else
                 {
-                    string errCode = "未知";
-                    WriteLog($"OCR识别失败，错误码: {errCode}");
+                    WriteLog("OCR识别失败，错误码: 未知");
                     return string.Empty;
                 }
             }
