@@ -249,7 +249,7 @@ namespace ScreenCaptureAnswer
             // 创建状态栏
             var statusLabel = new Label
             {
-                Text = $"当前题库数量: 0",
+                Text = "当前题库数量: 0",
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font("Microsoft YaHei", 9, FontStyle.Regular),
@@ -657,7 +657,7 @@ namespace ScreenCaptureAnswer
                         string exportData = _questionBankHelper.ExportQuestionBank(includeAnswer);
                         
                         // 写入文件
-                        System.IO.File.WriteAllText(saveFileDialog.FileName, exportData, Encoding.UTF8);
+                        File.WriteAllText(saveFileDialog.FileName, exportData, Encoding.UTF8);
                         
                         // 通知用户导出成功
                         MessageBox.Show("题库已成功导出到文件：" + saveFileDialog.FileName, 
@@ -997,12 +997,8 @@ namespace ScreenCaptureAnswer
                     if (config.ShortcutKey != null)
                     {
                         string keyString = config.ShortcutKey.ToString();
-                        // This initial value only satisfies the out parameter; TryParse overwrites
-                        // it.
-                        Keys newShortcutKey = Keys.F1;
-                        // A string that does not parse leaves _shortcutKey unchanged. TryParse
-                        // overwrites the F1 put into newShortcutKey either way.
-                        if (Enum.TryParse(keyString, out newShortcutKey))
+                        // A string that does not parse leaves _shortcutKey unchanged.
+                        if (Enum.TryParse(keyString, out Keys newShortcutKey))
                         {
                             _shortcutKey = newShortcutKey;
                             UpdateShortcutDisplay();
