@@ -348,7 +348,7 @@ namespace ScreenCaptureAnswer
             applicationTab.Controls.Add(applicationLayout);
 
             // 启用截图答题按钮
-            var btnCaptureAnswer = new Button
+            var btnEnableCaptureAnswer = new Button
             {
                 Text = "启用截图答题",
                 Dock = DockStyle.None,
@@ -362,8 +362,8 @@ namespace ScreenCaptureAnswer
                 MinimumSize = new Size(180, 45),
                 Anchor = AnchorStyles.None
             };
-            btnCaptureAnswer.Click += BtnCaptureAnswer_Click;
-            applicationLayout.Controls.Add(btnCaptureAnswer, 0, 0); // Add to the first row
+            btnEnableCaptureAnswer.Click += BtnEnableCaptureAnswer_Click;
+            applicationLayout.Controls.Add(btnEnableCaptureAnswer, 0, 0); // Add to the first row
 
             // 立即截图识别按钮
             var btnCaptureAndAnswer = new Button
@@ -396,7 +396,7 @@ namespace ScreenCaptureAnswer
             applicationLayout.Controls.Add(btnCaptureAndAnswer, 0, 1); // Add to the second row
 
             // 显示/隐藏答案按钮
-            var btnShowAnswer = new Button
+            var btnToggleAnswer = new Button
             {
                 Text = "显示/隐藏答案",
                 Dock = DockStyle.None,
@@ -410,8 +410,8 @@ namespace ScreenCaptureAnswer
                 MinimumSize = new Size(180, 45),
                 Anchor = AnchorStyles.None
             };
-            btnShowAnswer.Click += BtnShowAnswer_Click;
-            applicationLayout.Controls.Add(btnShowAnswer, 0, 2); // Add to the third row
+            btnToggleAnswer.Click += BtnToggleAnswer_Click;
+            applicationLayout.Controls.Add(btnToggleAnswer, 0, 2); // Add to the third row
 
             // Add a statusLabel to the applicationLayout
             var appStatusLabel = new Label
@@ -672,7 +672,7 @@ namespace ScreenCaptureAnswer
             }
         }
 
-        private void BtnCaptureAnswer_Click(object sender, EventArgs e)
+        private void BtnEnableCaptureAnswer_Click(object sender, EventArgs e)
         {
             // The flag flips even if sender is not a Button. Only the button's text and colour
             // depend on the cast.
@@ -696,7 +696,7 @@ namespace ScreenCaptureAnswer
             }
         }
 
-        private void BtnShowAnswer_Click(object sender, EventArgs e)
+        private void BtnToggleAnswer_Click(object sender, EventArgs e)
         {
             // A closed non-modal form is disposed, so IsDisposed decides between toggling the
             // window and creating a new one.
