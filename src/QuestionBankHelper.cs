@@ -385,11 +385,9 @@ namespace ScreenCaptureAnswer
                 "不是", "必须", "应当", "应该", "能够", "需要", "可以", "禁止", "不得", "允许"
             });
             
-            var cleanedText = text;
-            
             // 简单的关键词提取逻辑
             // 按标点符号分割，保留重要连接词
-            var segments = cleanedText.Split(new[] { '。', '，', '；', '？', '！', '、' }, StringSplitOptions.RemoveEmptyEntries);
+            var segments = text.Split(new[] { '。', '，', '；', '？', '！', '、' }, StringSplitOptions.RemoveEmptyEntries);
             
             foreach (var segment in segments)
             {
@@ -555,7 +553,6 @@ namespace ScreenCaptureAnswer
                 WriteLog("Step 1: Using multi-keyword database search");
                 
                 // 生成多个关键词组合进行搜索
-                var searchKeywords = new List<string>();
                 // 最多分析10个关键词
                 var maxKeywordsToAnalyze = Math.Min(10, keywords.Count);
                 // 至少分析2个关键词，最多4个
@@ -570,7 +567,7 @@ namespace ScreenCaptureAnswer
                 // A new Random is seeded on every call, so the same OCR text can pick different
                 // keywords, return different candidates, and in the end pick a different best
                 // match from one call to the next.
-                searchKeywords = selectedKeywords.OrderBy(x => random.Next()).Take(keywordCountToSearch).ToList();
+                var searchKeywords = selectedKeywords.OrderBy(x => random.Next()).Take(keywordCountToSearch).ToList();
                 
                 WriteLog("Selected keywords: " + string.Join(", ", searchKeywords));
                 
@@ -648,27 +645,12 @@ namespace ScreenCaptureAnswer
                 WriteLog($"Processing candidate question {processedCount}/{candidateQuestions.Count}");
                 try
                 {
-                    // 对选择题，仅使用纯题目内容进行匹配
-                    string ocrTextForMatch;
-                    string bankTextForMatch;
-                    
-                    if (question.Type == QuestionType.Single || question.Type == QuestionType.Multiple)
-                    {
-                        ocrTextForMatch = pureQuestion;
-                        bankTextForMatch = question.QuestionText;
-                    }
-                    else
-                    {
-                        ocrTextForMatch = pureQuestion;
-                        bankTextForMatch = question.QuestionText;
-                    }
-
-                    // 计算题目内容相似度
-                    double score = CalculateSimilarity(ocrTextForMatch, bankTextForMatch, keywords);
+                    // 计算题目内容相似度，仅使用纯题目内容进行匹配
+                    double score = CalculateSimilarity(pureQuestion, question.QuestionText, keywords);
                     WriteLog($"Question: '{question.QuestionText.Substring(0, Math.Min(30, question.QuestionText.Length))}...' Content similarity: {score}");
 
                     // 对选择题，增加选项匹配加分，但权重降低
-                    if ((question.Type == QuestionType.Single || question.Type == QuestionType.Multiple))
+                    if (question.Type == QuestionType.Single || question.Type == QuestionType.Multiple)
                     {
                         // The result depends only on cleanedOCRText, so it is the same for every
                         // candidate in this loop.
@@ -695,7 +677,7 @@ namespace ScreenCaptureAnswer
                 }
                 catch (Exception ex)
                 {
-                    WriteLog($"Error processing question: " + ex.Message);
+                    WriteLog("Error processing question: " + ex.Message);
                     WriteLog("Stack trace: " + ex.StackTrace);
                 }
             }
