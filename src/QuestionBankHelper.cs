@@ -1006,25 +1006,25 @@ namespace ScreenCaptureAnswer
                 // in the answer line match the letters printed next to the options.
                 var reorderedOptions = GetReorderedOptions(question.Options, ocrOptions);
                 char optionLabel = 'A';
-                bool firstCorrect = false;
+                bool foundCorrect = false;
                 
                 for (int i = 0; i < reorderedOptions.Count; i++)
                 {
                     var option = reorderedOptions[i];
                     if (IsOptionCorrect(option, question.Options, question.Answer))
                     {
-                        if (firstCorrect)
+                        if (foundCorrect)
                         {
                             correctLabels.Append("、");
                         }
                         correctLabels.Append(optionLabel);
-                        firstCorrect = true;
+                        foundCorrect = true;
                     }
                     optionLabel++;
                 }
                 
                 // 确保答案不为空
-                if (firstCorrect)
+                if (foundCorrect)
                 {
                     formattedAnswer.Append(correctLabels.ToString());
                 }
