@@ -1109,13 +1109,6 @@ namespace ScreenCaptureAnswer
             }
 
             var reorderedOptions = new List<string>();
-            var usedBankOptions = new Dictionary<string, int>();
-            
-            // 保存题库选项及其原始索引
-            for (int i = 0; i < bankOptions.Count; i++)
-            {
-                usedBankOptions[bankOptions[i]] = i;
-            }
 
             // 按照OCR顺序匹配题库选项
             foreach (var ocrOption in ocrOptions)
