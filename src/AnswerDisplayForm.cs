@@ -58,7 +58,7 @@ namespace ScreenCaptureAnswer
             ParseAndDisplayAnswer(answer);
         }
         
-        // 简化版本，直接显示答案，不使用复杂的格式化
+        // 直接显示答案，不使用复杂的格式化
         private void ParseAndDisplayAnswer(string answer)
         {
             _answerRichTextBox.Clear();

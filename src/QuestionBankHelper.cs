@@ -704,7 +704,7 @@ namespace ScreenCaptureAnswer
         }
 
         /// <summary>
-        /// 计算两个文本的相似度（优化版，引入编辑距离算法）
+        /// 计算两个文本的相似度（含编辑距离算法）
         /// </summary>
         /// <param name="text1">文本1</param>
         /// <param name="text2">文本2</param>
@@ -722,10 +722,10 @@ namespace ScreenCaptureAnswer
             text1 = CleanOCRText(text1);
             text2 = CleanOCRText(text2);
             
-            // 1. 关键词匹配得分（优化权重）
+            // 1. 关键词匹配得分
             double keywordScore = CalculateKeywordMatchScore(text1, text2, keywords);
             
-            // 2. 编辑距离相似度（优化算法）
+            // 2. 编辑距离相似度
             double editDistanceScore = CalculateEditDistanceSimilarity(text1, text2);
             
             // 3. Jaccard相似度（补充计算）
@@ -734,7 +734,7 @@ namespace ScreenCaptureAnswer
             // 4. 余弦相似度（补充计算）
             double cosineScore = CalculateCosineSimilarity(text1, text2);
             
-            // 综合计算相似度，优化权重分配
+            // 综合计算相似度，按权重分配
             double totalScore = (keywordScore * 0.4) + (editDistanceScore * 0.3) + (jaccardScore * 0.2) + (cosineScore * 0.1);
             
             // 确保分数在0-1之间
